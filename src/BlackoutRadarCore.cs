@@ -239,7 +239,7 @@ namespace BlackoutRadar
 
     public static class Transport
     {
-        public const string Site = "https://alerts-server.example";
+        public static string Site { get { return Environment.GetEnvironmentVariable("BLACKOUT_RADAR_SITE") ?? "https://alerts-server.example"; } }
 
         public static Feed Fetch(bool initialized, long cursor)
         {
