@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -43,8 +42,7 @@ namespace BlackoutRadar.Tests
 
         public static string[] TrayLines()
         {
-            using (var reader = new StreamReader(new FileStream(trayLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd().Split('\n');
+            return File.ReadAllLines(trayLog);
         }
 
         public static Notice Notice(long id, bool read = false, string title = null)
@@ -107,7 +105,7 @@ namespace BlackoutRadar.Tests
 
         public static Process Run(string file, string arguments)
         {
-            return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true });
+            return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
         }
 
         public static int FreePort()
@@ -125,8 +123,6 @@ namespace BlackoutRadar.Tests
             int port = FreePort();
             site = "http://127.0.0.1:" + port;
             Process server = Run("python3", "\"" + Path.Combine(Root, "stubs", "alerts-server.py") + "\" " + port + " \"" + notices + "\"");
-            server.ErrorDataReceived += delegate { };
-            server.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", port).Close(); break; }
