@@ -313,6 +313,7 @@ namespace BlackoutRadar
                 }
                 catch (Exception)
                 {
+                    Connected = false;
                     UI(delegate { status.Text = "Sem conexão com a VPS. Nova tentativa automática; alertas pendentes preservados."; });
                     // Backoff after a failure doubles from 10 s up to 60 s, giving 10, 20, 40, 60,
                     // 60. A successful fetch resets it to 10.
