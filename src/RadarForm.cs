@@ -17,7 +17,6 @@ namespace BlackoutRadar
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern uint RegisterWindowMessage(string message);
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-        private const int TrayCallback = 0x8001;
         private const int WM_LBUTTONUP = 0x0202;
         private const int WM_LBUTTONDBLCLK = 0x0203;
         private const int WM_RBUTTONUP = 0x0205;
@@ -174,7 +173,7 @@ namespace BlackoutRadar
             // TaskbarCreated is broadcast when Explorer restarts. The tray icon has to be re-added
             // then or it disappears.
             if (message.Msg == taskbarCreated && tray != null) tray.Add();
-            if (message.Msg == TrayCallback)
+            if (message.Msg == Tray.Callback)
             {
                 // For tray callbacks the mouse or balloon event arrives in LParam, not in WParam.
                 int raw = message.LParam.ToInt32();
