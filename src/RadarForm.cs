@@ -140,8 +140,7 @@ namespace BlackoutRadar
             FormClosed += delegate { stopped.Set(); StopSound(); if (tray != null) tray.Dispose(); };
             // Reading Handle forces the window to be created, so the tray icon and the background
             // threads' BeginInvoke calls have a target before any worker runs.
-            IntPtr handle = Handle; // create before the worker starts touching it
-            tray = new Tray(handle);
+            tray = new Tray(Handle);
             new Thread(FetchLoop) { IsBackground = true, Name = "radar-fetch" }.Start();
             new Thread(PlayLoop) { IsBackground = true, Name = "radar-audio" }.Start();
             System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 500 };
