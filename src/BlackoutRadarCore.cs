@@ -204,10 +204,8 @@ namespace BlackoutRadar
                     // Applies the same source and level rules as Apply, so stored data that breaks
                     // them is rejected rather than loaded.
                     if (state != null && state.Notices != null && state.Cursor >= 0 && state.Notices.All(n =>
-                    {
-                        return n != null && n.notification_id > 0 && n.title != null && n.body != null
-                            && (n.source == "outage" || n.source == "os") && (n.level == 1 || n.level == 2);
-                    }))
+                        n != null && n.notification_id > 0 && n.title != null && n.body != null
+                        && (n.source == "outage" || n.source == "os") && (n.level == 1 || n.level == 2)))
                     {
                         return state;
                     }

@@ -243,7 +243,7 @@ namespace BlackoutRadar
             {
                 // The ids come either from every stored notice or from the row Tags, which hold
                 // notification_id as a boxed long.
-                ids = all ? model.State.Notices.Select(delegate(Notice n) { return n.notification_id; }).ToList() : list.SelectedItems.Cast<ListViewItem>().Select(delegate(ListViewItem i) { return (long)i.Tag; }).ToList();
+                ids = all ? model.State.Notices.Select(n => n.notification_id).ToList() : list.SelectedItems.Cast<ListViewItem>().Select(i => (long)i.Tag).ToList();
                 model.Read(ids); Save();
             }
             StopSound(); RefreshRows();
@@ -252,14 +252,14 @@ namespace BlackoutRadar
         {
             // The selection is captured by id before the rows are cleared and restored after the
             // rebuild.
-            List<long> selected = list.SelectedItems.Cast<ListViewItem>().Select(delegate(ListViewItem i) { return (long)i.Tag; }).ToList();
+            List<long> selected = list.SelectedItems.Cast<ListViewItem>().Select(i => (long)i.Tag).ToList();
             // rebuilding suppresses ShowDetails while Clear and the reselection fire
             // SelectedIndexChanged. It is called once at the end instead.
             rebuilding = true;
             list.BeginUpdate(); list.Items.Clear();
             lock (gate)
             {
-                foreach (Notice notice in model.State.Notices.OrderByDescending(delegate(Notice n) { return n.notification_id; }))
+                foreach (Notice notice in model.State.Notices.OrderByDescending(n => n.notification_id))
                 {
                     DateTimeOffset parsed;
                     // An unparsable created_at leaves parsed at default(DateTimeOffset). That row
@@ -283,7 +283,7 @@ namespace BlackoutRadar
             long id = (long)list.SelectedItems[0].Tag;
             lock (gate)
             {
-                Notice notice = model.State.Notices.FirstOrDefault(delegate(Notice n) { return n.notification_id == id; });
+                Notice notice = model.State.Notices.FirstOrDefault(n => n.notification_id == id);
                 if (notice != null) details.Text = notice.title + Environment.NewLine + notice.body + Environment.NewLine + "Alerta #" + notice.notification_id + " · " + notice.created_at + Environment.NewLine + (notice.Read ? "Lida neste computador." : "Som repetido a cada minuto até marcar como lida neste computador.");
             }
         }
